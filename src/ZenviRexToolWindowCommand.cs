@@ -4,6 +4,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using System.ComponentModel.Design;
 using System.Threading.Tasks;
 using Microsoft;
+using Microsoft.VisualStudio;
 using Task = System.Threading.Tasks.Task;
 using CyneRex.VsExt.ComDataModel.Interfaces;
 using NLog;

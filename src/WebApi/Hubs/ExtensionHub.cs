@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Shell;
 using NLog;
 using VSLangProj;
 using CyneRex.VsExt.DataModel;
-using CyneRex.VsExt.DataModel.ExceptionProcessing;
 using Thread = System.Threading.Thread;
 
 namespace GalneTra.WebApi.Hubs {

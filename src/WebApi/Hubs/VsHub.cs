@@ -11,8 +11,6 @@ using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.VisualStudio.Shell.Interop;
 using CyneRex.VsExt.DataModel;
 using GalneTra.Data;
-using GalneTra.VsServices.DTE;
-using GalneTra.VsServices.Hierarchy;
 using Project = GalneTra.Data.Project;
 
 #endregion

@@ -1,0 +1,7 @@
+namespace CyneRex.VsExt.DataModel
+{
+    public class SetText
+    {
+        public string Text { get; set; }
+    }
+}

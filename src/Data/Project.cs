@@ -1,0 +1,7 @@
+namespace GalneTra.Data
+{
+    public class Project
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GalneTra.Data
+{
+    public class ProjectItem : ProjectItemInfo
+    {
+        public string Text { get; set; }
+    }
+}

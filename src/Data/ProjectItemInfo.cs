@@ -1,0 +1,8 @@
+namespace GalneTra.Data
+{
+    public class ProjectItemInfo
+    {
+        public string Name { get; set; }
+        public string Path { get; set; }
+    }
+}
