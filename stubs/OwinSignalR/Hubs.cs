@@ -113,11 +113,26 @@ namespace Microsoft.AspNet.SignalR.Hubs
         readonly Lazy<List<HubDescriptor>> _hubs = new Lazy<List<HubDescriptor>>(() =>
             AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(Hub).Assembly.GetName().Name))
-                .SelectMany(a => a.GetExportedTypes())
-                .Where(t => typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract)
+                .SelectMany(LoadableTypes)
+                .Where(t => t.IsPublic && typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => new HubDescriptor { Name = t.GetCustomAttribute<HubNameAttribute>()?.HubName ?? t.Name, HubType = t })
                 .ToList());
 
         public IEnumerable<HubDescriptor> GetHubs() => _hubs.Value;
+
+        /// <summary>
+        /// The types of an assembly that load; some may not, where a dependency is missing.
+        /// </summary>
+        static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
     }
 }
