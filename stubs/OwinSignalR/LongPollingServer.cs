@@ -176,8 +176,10 @@ namespace Microsoft.AspNet.SignalR
                     await RaiseAsync(connection, hub => hub.OnReconnected());
                     return (await connection.ReceiveAsync(query["messageId"], PollHold)).ToString(Formatting.None);
                 case "poll":
-                    connection = _connections.GetOrAdd(token, t => new Connection(FindHubs(query["connectionData"])));
-                    return (await connection.ReceiveAsync(query["messageId"], PollHold)).ToString(Formatting.None);
+                    // A connection that has ended, as by an abort that overtook this poll, is told so at once.
+                    return _connections.TryGetValue(token, out connection)
+                        ? (await connection.ReceiveAsync(query["messageId"], PollHold)).ToString(Formatting.None)
+                        : Json(new { D = 1 });
                 case "send":
                     string body;
                     using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
