@@ -11,6 +11,8 @@ using NLog;
 using System.Collections.Generic;
 using System.ComponentModel;
 using GalneTra.ToolWindows;
+using GalneTra.WebApi.Hubs;
+using CyneRex.VsExt.DataModel;
 
 namespace GalneTra
 {
@@ -34,6 +36,7 @@ namespace GalneTra
 
         private readonly AsyncPackage _package;
         private readonly OleMenuCommand _detachPmBrowserCommand;
+        private readonly OleMenuCommand _recordCommand;
         private readonly OleMenuCommand _nextCommand;
         private readonly OleMenuCommand _fromBeginCommand;
         private readonly List<OleMenuCommand> _commands;
@@ -52,6 +55,10 @@ namespace GalneTra
             _detachPmBrowserCommand.Text = Resources.VSPackage.ReturnToPmCommandText;
             commandService.AddCommand(_detachPmBrowserCommand);
 
+            menuCommandID = new CommandID(CommandSet, ZPRECORDCOMMANDID);
+            _recordCommand = new OleMenuCommand(Record, menuCommandID);
+            commandService.AddCommand(_recordCommand);
+
             menuCommandID = new CommandID(CommandSet, ZPNEXTCOMMANDID);
             _nextCommand = new OleMenuCommand(Next, menuCommandID);
             commandService.AddCommand(_nextCommand);
@@ -60,7 +67,7 @@ namespace GalneTra
             _fromBeginCommand = new OleMenuCommand(FromBegin, menuCommandID);
             commandService.AddCommand(_fromBeginCommand);
 
-            _commands = new List<OleMenuCommand> { _detachPmBrowserCommand, _nextCommand, _fromBeginCommand };
+            _commands = new List<OleMenuCommand> { _detachPmBrowserCommand, _recordCommand, _nextCommand, _fromBeginCommand };
 
             ZenviRexToolWindowState.Instance.PropertyChanged += ZenviRexToolWindowStateChanged;
             ZenviRexToolWindowStateChanged();
@@ -172,19 +179,25 @@ namespace GalneTra
             CommandDecorator(w => w.DetachPmBrowser());
         }
 
+        private void Record(object sender, EventArgs e)
+        {
+            VsHub.Instance?.SetRecordingState(new RecordingControlParams { IsRecording = !_recordCommand.Checked });
+        }
+
         private async void FromBegin(object sender, EventArgs e)
         {
             var extensionService = await _package.GetServiceAsync(typeof(SGalneTraService)) as IGalneTraService;
+            VsHub.Instance?.SetRecordingState(new RecordingControlParams { FromBegin = true });
         }
 
         private void Next(object sender, EventArgs e)
         {
-
+            VsHub.Instance?.SetRecordingState(new RecordingControlParams { Next = true });
         }
 
         internal void SetRecordCommandChecked(bool? isChecked)
         {
-
+            _recordCommand.Checked = isChecked == true;
         }
 
         internal async void ShowWarning(string warningMessage)

@@ -115,9 +115,7 @@ namespace GalneTra.VsBridge
                 {
                     if (startupProjects.Length > 0)
                     {
-                        // Startup entries are unique names, yet this looks them up by display
-                        // Name, so the lookup succeeds only where the two strings are equal.
-                        return GetProject((string)startupProjects.GetValue(0),solution);
+                        return GetProjectByPath((string)startupProjects.GetValue(0),solution);
                     }
                 }
                 else

@@ -37,7 +37,7 @@ namespace GalneTra.Tests
                 Assert.Contains("Start API at http://127.0.0.254:", text);
                 Assert.Contains("Bridge.HandleOpenSolution", text);
             }
-            foreach (uint command in new[] { ToolWindowCommand, NextCommand, FromBeginCommand, ReturnToPmCommand })
+            foreach (uint command in new[] { ToolWindowCommand, RecordCommand, NextCommand, FromBeginCommand, ReturnToPmCommand })
             {
                 Assert.True(_package.Host.QueryStatus(command).HasFlag(OLECMDF.OLECMDF_SUPPORTED), $"0x{command:x4}");
             }
@@ -97,10 +97,12 @@ namespace GalneTra.Tests
                 _package.WaitForOutput("Message box: Warning: Recording is slow");
                 Assert.Equal(ZenviRexToolWindowStateEnum.RecordStarted, state.State);
                 Assert.True(_package.Host.QueryStatus(ReturnToPmCommand).HasFlag(OLECMDF.OLECMDF_ENABLED));
+                Assert.True(_package.Host.QueryStatus(RecordCommand).HasFlag(OLECMDF.OLECMDF_LATCHED));
 
                 client.Invoke<Result>("UpdateStatusAsync", new UpdateStatusParams { IsRecording = false });
 
                 Assert.Equal(ZenviRexToolWindowStateEnum.BrowserAttached, state.State);
+                Assert.False(_package.Host.QueryStatus(RecordCommand).HasFlag(OLECMDF.OLECMDF_LATCHED));
             }
         }
 
@@ -131,6 +133,23 @@ namespace GalneTra.Tests
                     Assert.True(client.Next("SetRecordingState")[0].ToObject<RecordingControlParams>().IsRecording);
                     client.Next("DetachPmBrowser");
                 }
+            }
+        }
+
+        [Fact]
+        public void TheRecordingButtonsTellTheClients()
+        {
+            using (var client = new Client(_package.Port))
+            {
+                client.Invoke<Result>("UpdateStatusAsync", new UpdateStatusParams { IsRecording = true });
+                foreach (uint command in new[] { RecordCommand, NextCommand, FromBeginCommand })
+                {
+                    Assert.Equal(0, _package.Host.Execute(command));
+                }
+
+                Assert.False(client.Next("SetRecordingState")[0].ToObject<RecordingControlParams>().IsRecording);
+                Assert.True(client.Next("SetRecordingState")[0].ToObject<RecordingControlParams>().Next);
+                Assert.True(client.Next("SetRecordingState")[0].ToObject<RecordingControlParams>().FromBegin);
             }
         }
 
