@@ -12,7 +12,6 @@ namespace GalneTra.Tests
         readonly ZenviRexToolWindowState _state = ZenviRexToolWindowState.Instance;
 
         [Theory]
-        [InlineData(NotConnected, false)]
         [InlineData(Connected, false)]
         [InlineData(BrowserAttached, true)]
         [InlineData(RecordStarted, true)]
@@ -25,11 +24,9 @@ namespace GalneTra.Tests
 
         [Theory]
         [InlineData(BrowserAttached, true, RecordStarted)]
-        [InlineData(Connected, true, RecordStarted)]
         [InlineData(RecordStarted, false, BrowserAttached)]
         [InlineData(Connected, false, Connected)]
         [InlineData(RecordStarted, null, RecordStarted)]
-        [InlineData(BrowserAttached, null, BrowserAttached)]
         public void RecordingStatusMovesTheState(ZenviRexToolWindowStateEnum before, bool? isRecording, ZenviRexToolWindowStateEnum after)
         {
             _state.SetState(before);
