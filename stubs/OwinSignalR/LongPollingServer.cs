@@ -174,11 +174,11 @@ namespace Microsoft.AspNet.SignalR
                 case "reconnect":
                     connection = _connections.GetOrAdd(token, t => new Connection(FindHubs(query["connectionData"])));
                     await RaiseAsync(connection, hub => hub.OnReconnected());
-                    return (await connection.ReceiveAsync(query["messageId"], PollHold)).ToString(Formatting.None);
+                    return await connection.ReceiveAsync(query["messageId"], PollHold);
                 case "poll":
                     // A connection that has ended, as by an abort that overtook this poll, is told so at once.
                     return _connections.TryGetValue(token, out connection)
-                        ? (await connection.ReceiveAsync(query["messageId"], PollHold)).ToString(Formatting.None)
+                        ? await connection.ReceiveAsync(query["messageId"], PollHold)
                         : Json(new { D = 1 });
                 case "send":
                     string body;
@@ -190,11 +190,7 @@ namespace Microsoft.AspNet.SignalR
                         .Where(p => p[0] == "data" && p.Length == 2).Select(p => WebUtility.UrlDecode(p[1])).FirstOrDefault();
                     return data == null ? null : (await InvokeAsync(JObject.Parse(data))).ToString(Formatting.None);
                 case "abort":
-                    if (_connections.TryRemove(token, out connection))
-                    {
-                        connection.Abort();
-                        await RaiseAsync(connection, hub => hub.OnDisconnected(true));
-                    }
+                    await DisconnectAsync(token, true);
                     return string.Empty;
             }
             return null;
@@ -219,6 +215,18 @@ namespace Microsoft.AspNet.SignalR
             var hub = (Hub)Activator.CreateInstance(descriptor.HubType);
             hub.Initialize((method, args) => SendToAll(descriptor, method, args));
             return hub;
+        }
+
+        /// <summary>
+        /// Ends a connection, if it is still there, and tells its hubs.
+        /// </summary>
+        async Task DisconnectAsync(string token, bool stopCalled)
+        {
+            if (_connections.TryRemove(token, out Connection connection))
+            {
+                connection.Abort();
+                await RaiseAsync(connection, hub => hub.OnDisconnected(stopCalled));
+            }
         }
 
         async Task RaiseAsync(Connection connection, Func<Hub, Task> connectionEvent)
@@ -293,11 +301,7 @@ namespace Microsoft.AspNet.SignalR
         {
             foreach (var pair in _connections.Where(p => p.Value.IsIdleFor(DisconnectTimeout)).ToList())
             {
-                if (_connections.TryRemove(pair.Key, out Connection connection))
-                {
-                    connection.Abort();
-                    RaiseAsync(connection, hub => hub.OnDisconnected(false)).ContinueWith(t => t.Exception);
-                }
+                DisconnectAsync(pair.Key, false).ContinueWith(t => t.Exception);
             }
         }
 
@@ -369,7 +373,7 @@ namespace Microsoft.AspNet.SignalR
             /// Acknowledges the messages up to the cursor, then answers with the others, waiting
             /// up to the hold time for one to come.
             /// </summary>
-            public async Task<JObject> ReceiveAsync(string cursor, TimeSpan hold)
+            public async Task<string> ReceiveAsync(string cursor, TimeSpan hold)
             {
                 Task signal;
                 lock (_lock)
@@ -392,9 +396,9 @@ namespace Microsoft.AspNet.SignalR
                     }
                     if (_aborted)
                     {
-                        return new JObject { ["D"] = 1 };
+                        return new JObject { ["D"] = 1 }.ToString(Formatting.None);
                     }
-                    return new JObject { ["C"] = Run + _sequence, ["M"] = new JArray(_pending.Select(m => m.Value)) };
+                    return new JObject { ["C"] = Run + _sequence, ["M"] = new JArray(_pending.Select(m => m.Value)) }.ToString(Formatting.None);
                 }
             }
         }

@@ -19,6 +19,7 @@ namespace VisualStudio
 {
     public sealed class Host : IServiceProvider, COMAsyncServiceProvider.IAsyncServiceProvider
     {
+        static readonly Guid CommandSet = new Guid(GalneTraPackage.GUIDGALNETRAPACKAGECMDSET);
         readonly MainThread _main = new MainThread();
         readonly Dte _dte = new Dte();
         readonly Dictionary<Guid, object> _services = new Dictionary<Guid, object>();
@@ -92,7 +93,7 @@ namespace VisualStudio
         /// </summary>
         public int Execute(uint commandId) => _main.Invoke(() =>
         {
-            Guid commandSet = new Guid(GalneTraPackage.GUIDGALNETRAPACKAGECMDSET);
+            Guid commandSet = CommandSet;
             return ((IOleCommandTarget)_package).Exec(ref commandSet, commandId, 0, IntPtr.Zero, IntPtr.Zero);
         });
 
@@ -101,7 +102,7 @@ namespace VisualStudio
         /// </summary>
         public OLECMDF QueryStatus(uint commandId) => _main.Invoke(() =>
         {
-            Guid commandSet = new Guid(GalneTraPackage.GUIDGALNETRAPACKAGECMDSET);
+            Guid commandSet = CommandSet;
             var commands = new[] { new OLECMD { cmdID = commandId } };
             ErrorHandler.ThrowOnFailure(((IOleCommandTarget)_package).QueryStatus(ref commandSet, 1, commands, IntPtr.Zero));
             return (OLECMDF)commands[0].cmdf;
