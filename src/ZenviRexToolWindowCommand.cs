@@ -197,7 +197,10 @@ namespace GalneTra
 
         internal void SetRecordCommandChecked(bool? isChecked)
         {
-            _recordCommand.Checked = isChecked == true;
+            if (isChecked.HasValue)
+            {
+                _recordCommand.Checked = isChecked.Value;
+            }
         }
 
         internal async void ShowWarning(string warningMessage)

@@ -99,6 +99,11 @@ namespace GalneTra.Tests
                 Assert.True(_package.Host.QueryStatus(ReturnToPmCommand).HasFlag(OLECMDF.OLECMDF_ENABLED));
                 Assert.True(_package.Host.QueryStatus(RecordCommand).HasFlag(OLECMDF.OLECMDF_LATCHED));
 
+                client.Invoke<Result>("UpdateStatusAsync", new UpdateStatusParams { IsRecording = null });
+
+                Assert.Equal(ZenviRexToolWindowStateEnum.RecordStarted, state.State);
+                Assert.True(_package.Host.QueryStatus(RecordCommand).HasFlag(OLECMDF.OLECMDF_LATCHED));
+
                 client.Invoke<Result>("UpdateStatusAsync", new UpdateStatusParams { IsRecording = false });
 
                 Assert.Equal(ZenviRexToolWindowStateEnum.BrowserAttached, state.State);
