@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.Owin.Cors;
@@ -15,7 +18,17 @@ namespace GalneTra.WebApi
 
         public void Configuration(IAppBuilder app)
         {
-            app.UseCors(CorsOptions.AllowAll);
+            // Only pages served from this machine may call the hub from another origin; a page from
+            // anywhere else gets no CORS answer, so its browser keeps it from the hub.
+            app.UseCors(new CorsOptions
+            {
+                PolicyProvider = new CorsPolicyProvider
+                {
+                    PolicyResolver = request => Task.FromResult(Uri.TryCreate(request.Headers["Origin"], UriKind.Absolute, out Uri origin) && origin.IsLoopback
+                        ? new CorsPolicy { AllowAnyOrigin = true, AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true }
+                        : null)
+                }
+            });
 
             var hubConfiguration = new Microsoft.AspNet.SignalR.HubConfiguration { EnableDetailedErrors = true };
             app.MapSignalR(hubConfiguration);

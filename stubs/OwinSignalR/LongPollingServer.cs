@@ -11,7 +11,10 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.AspNet.SignalR.Hubs;
+using Microsoft.Owin;
+using Microsoft.Owin.Cors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -31,13 +34,13 @@ namespace Microsoft.AspNet.SignalR
 
         readonly HttpListener _listener = new HttpListener();
         readonly HubConfiguration _configuration;
-        readonly bool _cors;
+        readonly CorsOptions _cors;
         readonly List<HubDescriptor> _hubs;
         readonly ConcurrentDictionary<string, Connection> _connections = new ConcurrentDictionary<string, Connection>();
         readonly JsonSerializer _serializer = JsonSerializer.CreateDefault();
         Timer _sweeper;
 
-        public LongPollingServer(HubConfiguration configuration, bool cors)
+        public LongPollingServer(HubConfiguration configuration, CorsOptions cors)
         {
             _configuration = configuration ?? new HubConfiguration();
             _cors = cors;
@@ -92,16 +95,23 @@ namespace Microsoft.AspNet.SignalR
             try
             {
                 string origin = request.Headers["Origin"];
-                if (_cors && origin != null)
+                var policy = _cors == null || origin == null ? null : await _cors.PolicyProvider.PolicyResolver(new OwinRequest(request));
+                if (policy != null && policy.AllowAnyOrigin)
                 {
-                    response.AddHeader("Access-Control-Allow-Origin", origin);
-                    response.AddHeader("Access-Control-Allow-Credentials", "true");
+                    response.AddHeader("Access-Control-Allow-Origin", policy.SupportsCredentials ? origin : "*");
+                    if (policy.SupportsCredentials)
+                    {
+                        response.AddHeader("Access-Control-Allow-Credentials", "true");
+                    }
                 }
                 if (request.HttpMethod == "OPTIONS")
                 {
-                    if (_cors)
+                    if (policy != null && policy.AllowAnyMethod)
                     {
                         response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"] ?? "GET, POST");
+                    }
+                    if (policy != null && policy.AllowAnyHeader)
+                    {
                         response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"] ?? "Content-Type");
                     }
                     response.StatusCode = 204;
@@ -303,6 +313,23 @@ namespace Microsoft.AspNet.SignalR
             {
                 DisconnectAsync(pair.Key, false).ContinueWith(t => t.Exception);
             }
+        }
+
+        /// <summary>
+        /// The request as the CORS policy resolver sees it.
+        /// </summary>
+        sealed class OwinRequest : IOwinRequest, IHeaderDictionary
+        {
+            readonly HttpListenerRequest _request;
+
+            public OwinRequest(HttpListenerRequest request)
+            {
+                _request = request;
+            }
+
+            public IHeaderDictionary Headers => this;
+
+            public string this[string key] => _request.Headers[key];
         }
 
         /// <summary>

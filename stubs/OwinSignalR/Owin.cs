@@ -1,8 +1,11 @@
 // Stand-in for the OWIN self-host (Owin, Microsoft.Owin.Hosting, Microsoft.Owin.Host.HttpListener,
-// Microsoft.Owin.Cors), which no registry serves here: only what the extension calls.
+// Microsoft.Owin.Cors with System.Web.Cors), which no registry serves here: only what the extension calls.
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Web.Cors;
 using Microsoft.AspNet.SignalR;
+using Microsoft.Owin;
 using Microsoft.Owin.Cors;
 using Microsoft.Owin.Host.HttpListener;
 
@@ -29,14 +32,46 @@ namespace Owin
     }
 }
 
+namespace Microsoft.Owin
+{
+    public interface IOwinRequest
+    {
+        IHeaderDictionary Headers { get; }
+    }
+
+    public interface IHeaderDictionary
+    {
+        string this[string key] { get; }
+    }
+}
+
 namespace Microsoft.Owin.Cors
 {
-    /// <summary>
-    /// Any origin, header and method, with credentials.
-    /// </summary>
     public class CorsOptions
     {
-        public static CorsOptions AllowAll { get; } = new CorsOptions();
+        public CorsPolicyProvider PolicyProvider { get; set; }
+    }
+
+    public class CorsPolicyProvider
+    {
+        /// <summary>
+        /// The policy for a request, or null to answer it with no CORS headers.
+        /// </summary>
+        public Func<IOwinRequest, Task<CorsPolicy>> PolicyResolver { get; set; }
+    }
+}
+
+namespace System.Web.Cors
+{
+    public class CorsPolicy
+    {
+        public bool AllowAnyOrigin { get; set; }
+
+        public bool AllowAnyHeader { get; set; }
+
+        public bool AllowAnyMethod { get; set; }
+
+        public bool SupportsCredentials { get; set; }
     }
 }
 
@@ -83,7 +118,8 @@ namespace Microsoft.Owin.Host.HttpListener
         internal IDisposable Create(global::Owin.IAppBuilder app, string url)
         {
             app.Properties.TryGetValue(nameof(HubConfiguration), out object configuration);
-            var server = new LongPollingServer((HubConfiguration)configuration, app.Properties.ContainsKey(nameof(CorsOptions)));
+            app.Properties.TryGetValue(nameof(CorsOptions), out object cors);
+            var server = new LongPollingServer((HubConfiguration)configuration, (CorsOptions)cors);
             server.Start(url);
             return server;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Security.Principal;
 using CyneRex.VsExt.DataModel;
@@ -40,6 +41,16 @@ namespace GalneTra.Tests
             foreach (uint command in new[] { ToolWindowCommand, RecordCommand, NextCommand, FromBeginCommand, ReturnToPmCommand })
             {
                 Assert.True(_package.Host.QueryStatus(command).HasFlag(OLECMDF.OLECMDF_SUPPORTED), $"0x{command:x4}");
+            }
+            // Only a page from this machine may call the hub from another origin.
+            foreach (var (origin, allowed) in new[] { ("http://example.com", false), ("http://localhost:3000", true) })
+            {
+                var request = WebRequest.CreateHttp($"http://127.0.0.254:{_package.Port}/signalr/negotiate?clientProtocol=1.5&connectionData=%5B%7B%22name%22%3A%22NortaRiaVsHub%22%7D%5D");
+                request.Headers["Origin"] = origin;
+                using (var response = request.GetResponse())
+                {
+                    Assert.Equal(allowed ? origin : null, response.Headers["Access-Control-Allow-Origin"]);
+                }
             }
         }
 
