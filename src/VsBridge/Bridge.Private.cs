@@ -191,13 +191,11 @@ namespace GalneTra.VsBridge
             }
         }
 
-        bool IsSolutionLoaded()
+        async Task<bool> IsSolutionLoadedAsync()
         {
             Logger.LogIn(this, _logger);
 
-            // GetServiceAsync returns a Task, not the service, so this cast always yields null and
-            // the method returns false before LogOut is called.
-            var solService = _package.GetServiceAsync(typeof(SVsSolution)) as IVsSolution;
+            var solService = await _package.GetServiceAsync(typeof(SVsSolution)) as IVsSolution;
             if (solService == null)
             {
                 return false;

@@ -52,7 +52,7 @@ namespace GalneTra.VsBridge
 
                 // A solution that was already open before the package loaded raises no load event,
                 // so it is handled here directly.
-                if (IsSolutionLoaded())
+                if (await IsSolutionLoadedAsync())
                 {
                     HandleOpenSolution();
                 }

@@ -68,6 +68,12 @@ namespace VisualStudio
                     _solutionEventSinks.Add(a[0]);
                     a[1] = (uint)_solutionEventSinks.Count;
                     return VSConstants.S_OK;
+                },
+                // Only whether a solution is open.
+                ["GetProperty"] = a =>
+                {
+                    a[1] = _solutionFile.Length > 0;
+                    return (int)a[0] == (int)__VSPROPID.VSPROPID_IsSolutionOpen ? VSConstants.S_OK : VSConstants.E_NOTIMPL;
                 }
             });
         }
