@@ -50,15 +50,16 @@ namespace GalneTra.VsBridge
             {
                 Logger.LogIn(this, _logger);
 
+                SolutionEvents.OnAfterBackgroundSolutionLoadComplete += HandleOpenSolution;
+                SolutionEvents.OnBeforeCloseSolution += HandleCloseSolution;
+
                 // A solution that was already open before the package loaded raises no load event,
-                // so it is handled here directly.
+                // so it is handled here directly; the handlers come first, so that a load that
+                // completes meanwhile is not missed.
                 if (await IsSolutionLoadedAsync())
                 {
                     HandleOpenSolution();
                 }
-
-                SolutionEvents.OnAfterBackgroundSolutionLoadComplete += HandleOpenSolution;
-                SolutionEvents.OnBeforeCloseSolution += HandleCloseSolution;
 
 
                 // DTE must be obtained on the UI thread, so this switch has to come before GetDte.
