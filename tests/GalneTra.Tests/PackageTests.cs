@@ -7,6 +7,7 @@ using System.Security.Principal;
 using CyneRex.VsExt.DataModel;
 using GalneTra.Data;
 using GalneTra.ToolWindows;
+using GalneTra.WebApi.Hubs;
 using Global.SettingsManager;
 using Microsoft.VisualStudio.OLE.Interop;
 using Xunit;
@@ -68,6 +69,8 @@ namespace GalneTra.Tests
             {
                 Assert.Equal(ZenviRexToolWindowStateEnum.Connected, state.State);
                 Assert.False(_package.Host.QueryStatus(ReturnToPmCommand).HasFlag(OLECMDF.OLECMDF_ENABLED));
+                client.Invoke<bool>("IsAdmin");
+                Assert.True(VsHub.IsConnected);
                 client.Connection.Stop();
                 Assert.Equal(ZenviRexToolWindowStateEnum.NotConnected, state.State);
                 client.Connection.Start().Wait();

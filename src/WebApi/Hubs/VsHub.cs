@@ -22,7 +22,10 @@ namespace GalneTra.WebApi.Hubs
   {
     private static readonly NLog.Logger _logger = ExtensionLog.Factory.GetCurrentClassLogger();
     public static VsHub Instance { get; private set; } = null;
-    public bool IsConnected { get; private set; } = false;
+    /// <summary>
+    /// Static, since each call of a client is made on a hub object of its own.
+    /// </summary>
+    public static bool IsConnected { get; private set; } = false;
 
     public override Task OnConnected()
     {
