@@ -270,9 +270,13 @@ namespace GalneTra
                 // which after SetParent is the browser's parent.
                 var p = w.PointFromScreen(PointToScreen(new Point(0, 0)));
 
+                // MoveWindow takes device pixels, so the device-independent position and size are
+                // scaled by the display's DPI first.
+                var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+
                 // Leaves one pixel on each side: for a 400 px wide control at x=10 the browser is
                 // placed at x=11 and made 398 px wide.
-                var rslt = MoveWindow(_browserHandle, (int)p.X + 1, (int)p.Y, (int)ActualWidth - 2, (int)ActualHeight, true);
+                var rslt = MoveWindow(_browserHandle, (int)(p.X * dpi.DpiScaleX) + 1, (int)(p.Y * dpi.DpiScaleY), (int)(ActualWidth * dpi.DpiScaleX) - 2, (int)(ActualHeight * dpi.DpiScaleY), true);
 
                 var err = Marshal.GetLastWin32Error();
                 if (err != _prevError)
