@@ -142,6 +142,7 @@ namespace GalneTra
             try
             {
                 _browserHandle = attachParams.Handle;
+                _browserProcess?.Dispose();
                 _browserProcess = Process.GetProcessById(attachParams.ProcessId);
                 // Read before Attach reparents the window, because afterwards GetParent would
                 // return the panel's window.
@@ -201,6 +202,7 @@ namespace GalneTra
         internal void ReleasePmBrowser()
         {
             _browserHandle = IntPtr.Zero;
+            _browserProcess?.Dispose();
             _browserProcess = null;
             _browserInitialParent = IntPtr.Zero;
         }
