@@ -41,8 +41,8 @@ namespace GalneTra
 
             // This is the user control hosted by the tool window; 
             // to implement your own UI in the tool window please modify the ZenviRexToolWindowControl class.
-            this.ToolBar = new CommandID(new Guid("01b202c2-3f46-404b-982e-34d78bae7e4b"),
-                0x1010);
+            this.ToolBar = new CommandID(ZenviRexToolWindowCommand.CommandSet,
+                GalneTraPackage.ZENVIREXTOOLBAR);
             Content = new ZenviRexToolWindowControl();
             // Instance is assigned only after Content is set, so anyone reading Instance already
             // sees the control.

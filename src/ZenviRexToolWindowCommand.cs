@@ -108,7 +108,7 @@ namespace GalneTra
         /// <summary>
         /// Command set GUID
         /// </summary>
-        public static readonly Guid CommandSet = new Guid("01b202c2-3f46-404b-982e-34d78bae7e4b");
+        public static readonly Guid CommandSet = new Guid(GalneTraPackage.GUIDGALNETRAPACKAGECMDSET);
 
         /// <summary>
         /// Gets the service provider from the owner package.
