@@ -321,7 +321,7 @@ namespace GalneTra
                 this.LogIn(_logger);
                 // The browser is parented to the HWND of the whole WPF window that holds the
                 // panel, since the WPF Grid has no window handle of its own.
-                var interopHelper = new System.Windows.Interop.WindowInteropHelper(Window.GetWindow(AppContainer as Grid));
+                var interopHelper = new System.Windows.Interop.WindowInteropHelper(Window.GetWindow(AppContainer));
                 return MoveToParent(handle, interopHelper.Handle);
             }
             catch (Exception ex)

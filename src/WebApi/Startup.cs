@@ -41,12 +41,10 @@ namespace GalneTra.WebApi
             {
                 var hubs = hubConfiguration.Resolver.Resolve<Microsoft.AspNet.SignalR.Hubs.IHubManager>().GetHubs();
                 _logger.Info("SignalR hubs: " + string.Join(", ", hubs.Select(h => h.Name + " (" + h.HubType.Assembly.GetName().Name + ")")));
-                return;
             }
             catch (System.Exception ex)
             {
                 _logger.Error(ex, "Unable to enumerate the SignalR hubs: " + ex.Message);
-                return;
             }
         }
     }
