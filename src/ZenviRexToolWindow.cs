@@ -67,7 +67,7 @@ namespace GalneTra
             base.OnClose();
         }
 
-        internal bool AttachPmProwser(AttachParams attachParams)
+        internal bool AttachPmBrowser(AttachParams attachParams)
         {
             return ZpControl.AttachPmBrowser(attachParams);
         }

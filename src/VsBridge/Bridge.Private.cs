@@ -28,7 +28,7 @@ namespace GalneTra.VsBridge
         /// Resumes on the UI thread at normal priority and runs the action there. Exceptions from
         /// the action propagate to the caller.
         /// </summary>
-        private async Task<TResult> ExcuteInMainThreadAsync<TResult>(Func<TResult> action)
+        private async Task<TResult> ExecuteInMainThreadAsync<TResult>(Func<TResult> action)
         {
             Logger.LogIn(this, _logger);
             await _package.JoinableTaskFactory.WithPriority(VsTaskRunContext.UIThreadNormalPriority).SwitchToMainThreadAsync();

@@ -97,12 +97,12 @@ namespace GalneTra.VsBridge
             ZenviRexToolWindowState.Instance.SetState(ZenviRexToolWindowStateEnum.Connected);
         }
 
-        internal async Task<string> GetSolutionFulleNameAsync()
+        internal async Task<string> GetSolutionFullNameAsync()
         {
             Logger.LogIn(this, _logger);
             // DTE objects are COM objects bound to the UI thread; every call into the solution
-            // goes through ExcuteInMainThreadAsync.
-            var r =  await ExcuteInMainThreadAsync(() =>
+            // goes through ExecuteInMainThreadAsync.
+            var r =  await ExecuteInMainThreadAsync(() =>
             {
                 return GetSolution().FullName;
             });
@@ -118,7 +118,7 @@ namespace GalneTra.VsBridge
         internal async Task<bool> OpenSolutionAsync(OpenSolutionParams openSolutionParams)
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 GetSolution().Open(openSolutionParams.SolutionUncPath());
 
@@ -135,7 +135,7 @@ namespace GalneTra.VsBridge
         internal async Task<bool> StarProjectAsync(StartProjectParams startProjectParams)
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 var sb = GetSolution().SolutionBuild;
 
@@ -153,7 +153,7 @@ namespace GalneTra.VsBridge
         internal async Task<List<Data.Project>> GetProjectsAsync()
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 return
                     GetSolution()
@@ -176,7 +176,7 @@ namespace GalneTra.VsBridge
 
             // projectFile is captured inside the UI-thread lambda and read after the await. If the
             // project is not found, GetProject returns null and project.FullName throws.
-            var envDteItems = await ExcuteInMainThreadAsync(() =>
+            var envDteItems = await ExecuteInMainThreadAsync(() =>
             {
                 var project = GetProject(projectName);
 
@@ -219,7 +219,7 @@ namespace GalneTra.VsBridge
         {
             Logger.LogIn(this, _logger);
             Logger.LogDebug(this, _logger, $"projectName={projectName} itemName={itemName}");
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 var item = GetProjectItem(projectName, itemName);
 
@@ -240,7 +240,7 @@ namespace GalneTra.VsBridge
         internal async Task<Data.ProjectItemInfo> CreateProjectItemAsync(string projectName, string itemName)
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 // GetProjectItemTemplate is available only on Solution2, so the solution is cast
                 // before the template lookup.
@@ -278,7 +278,7 @@ namespace GalneTra.VsBridge
         internal async Task<Data.ProjectItemInfo> SetTextInItemAsync(string projectName, string itemName, SetText txt)
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 var item = GetProjectItem(projectName, itemName);               
 
@@ -328,7 +328,7 @@ namespace GalneTra.VsBridge
         internal async Task<bool> UpdateStatusAsync(UpdateStatusParams updateStatusParams) 
         {
             Logger.LogIn(this, _logger);
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 ZenviRexToolWindowCommand.Instance.SetRecordCommandChecked(updateStatusParams.IsRecording);
                 ZenviRexToolWindowCommand.Instance.ShowWarning(updateStatusParams.WarningMessage);
@@ -346,13 +346,13 @@ namespace GalneTra.VsBridge
             // Captured before the lambda and overwritten inside it; the returned AttachResult
             // carries the resolved project name, or the requested one if resolution failed.
             string projectName = attachParams.StartupProject;
-            var r = await ExcuteInMainThreadAsync(() =>
+            var r = await ExecuteInMainThreadAsync(() =>
             {
                 // The tool window command runs first so the window exists before its browser is
                 // attached.
                 ZenviRexToolWindowCommand.Instance.Execute();
 
-                var result =  ZenviRexToolWindow.Instance?.AttachPmProwser(attachParams) ?? false;
+                var result =  ZenviRexToolWindow.Instance?.AttachPmBrowser(attachParams) ?? false;
 
                 if (result)
                 {
