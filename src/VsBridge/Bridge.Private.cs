@@ -120,9 +120,9 @@ namespace GalneTra.VsBridge
                 }
                 else
                 {
-                    foreach(var prk in startupProjects)
+                    foreach(var uniqueName in startupProjects)
                     {
-                        var project = GetProjectByPath((string)prk, solution);
+                        var project = GetProjectByPath((string)uniqueName, solution);
 
                         if (GetProjectReferences(project)?.Any(r => zpAssemblies.Contains(r.Identity)) == true)
                         {
